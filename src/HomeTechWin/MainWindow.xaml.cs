@@ -13,7 +13,6 @@ using HomeTech.Rules;
 using System.Windows.Media;
 using HomeTech.InfCfgCommun;
 using InfCfgCommun = HomeTech.InfCfgCommun;
-using HomeTech.Info;
 using System.Threading;
 using HomeTech.Global;
 

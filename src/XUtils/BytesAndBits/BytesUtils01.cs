@@ -9,7 +9,7 @@ namespace XUtils.BytesAndBits
   /// <summary>
   /// Converts between bytes[] values and string
   /// </summary>
-  public class BytesUtils01
+  public static class BytesUtils01
     {
     //----------------------------------------------------------------------
     /// <summary>
@@ -48,7 +48,7 @@ namespace XUtils.BytesAndBits
     /// </summary>
     /// <param name="valBytes"></param>
     /// <returns></returns>
-    public static string BytesToString(byte[] valBytes)
+    public static string BytesToString(this byte[] valBytes)
       {
       if (valBytes == null)
         return String.Empty;
@@ -98,7 +98,7 @@ namespace XUtils.BytesAndBits
     /// </summary>
     /// <param name="valStr"></param>
     /// <returns></returns>
-    public static byte[] StringToBytes(string valStr)
+    public static byte[] StringToBytes(this string valStr)
       {
       // One byte per two characters; an odd trailing character is dropped, e.g. "ABC" gives one
       // byte 0xAB.

@@ -1,0 +1,15 @@
+using XUtils.BytesAndBits;
+using Xunit;
+
+namespace HomeTech.Tests
+{
+    public class BytesUtilsTests
+    {
+        [Fact]
+        public void MacIsSeparatedInPairsAndAPairThatIsNotHexGivesZero()
+        {
+            Assert.Equal("AABB.CCDD.EEFF", BytesUtils01.BytesToStringSeparated(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE, 0xFF }, 2));
+            Assert.Equal(new byte[] { 0x12, 0x00, 0x34 }, "12ZZ34".StringToBytes());
+        }
+    }
+}
