@@ -606,7 +606,6 @@ namespace HomeTech.Sensors
 						double valu2 = valu;
 						valu2 /= 100;
 						sensor.ValueNew = valu2;
-						pos = pos + 2;
 						sensor.Value = (double)sensor.ValueNew;
 						sensor.TimeLastChange = DateTime.Now;
 						break;
