@@ -129,6 +129,7 @@ namespace HomeTechWin
       // Queued packets are drained on the UI thread every 200 ms tick, so handlers can update
       // bound collections directly.
       PacketQueue.FromQueue();
+      RulesProcess.Process();
     }
 
     private void ConfigInit()

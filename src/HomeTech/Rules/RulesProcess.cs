@@ -238,10 +238,10 @@ namespace HomeTech.Rules
                     leftD = (decimal)leftInt;
                     rightD = (decimal)rightInt;
                 }
-                if (dataType == HomeSensor.EnDataType.DateTime)
+                if (dataType == HomeSensor.EnDataType.DateTime || dataType == HomeSensor.EnDataType.Double)
                 {
-                    leftD = (decimal)dataTable.Compute(left, "");
-                    rightD = (decimal)dataTable.Compute(right, "");
+                    leftD = Convert.ToDecimal(dataTable.Compute(left, ""));
+                    rightD = Convert.ToDecimal(dataTable.Compute(right, ""));
                 }
 
                 switch (oper)
