@@ -52,7 +52,7 @@ namespace HomeTech.Tests
                 "1234;Room;UInt16#IN&Integer",
                 "1234;Room;Int16p2#IN&Double",
                 "1234;Room;After#IN&Integer",
-                "1234;Room;Bytes10#IN&Bytes&00000000000000000000",
+                "1234;Room;Bytes10#IN&Bytes",
                 "1234;Room;BytesX#IN&Bytes",
                 "1234;Room;StringX#IN&String" })));
 

@@ -538,7 +538,7 @@ namespace HomeTech.Sensors
 						if (sensor.ValueNew == null)
 						{ sensor.ValueNew = new byte[10]; }
 						Array.Copy(paket, pos, (byte[])sensor.ValueNew, 0, 10);
-						if (sensor.Value == null)
+						if (sensor.Value == null || ((byte[])sensor.Value).Length < 10)
 						{ sensor.Value = new byte[10]; }
 						// Bytes values only get a new change time when their content differs.
 						if (!((byte[])sensor.ValueNew).SequenceEqual((byte[])sensor.Value))
