@@ -1,3 +1,4 @@
+using System.Globalization;
 using HomeTech.Rules;
 using HomeTech.Sensors;
 using Xunit;
@@ -8,12 +9,12 @@ namespace HomeTech.Tests
     public class RulesTests
     {
         /// <summary>
-        /// Room holds Count 42 and Temp 26 from a value packet; the rule files are loaded anew.
+        /// Room holds Count 42 and Temp 26.5 from a value packet; the rule files are loaded anew.
         /// </summary>
         static void Load(params (string Name, string[] Lines)[] files)
         {
             LoadRoomAndHall();
-            Receive("08011234102A160A28");
+            Receive("08011234102A160A5A");
             RulesMain.rules.Clear();
             RulesMain.LoadRuleFiles(Folder(files));
         }
@@ -29,7 +30,13 @@ namespace HomeTech.Tests
             HomeSensor changed = null;
             light.OnNewValue = sensor => changed = sensor;
 
-            RulesProcess.Process();
+            // Run where the decimal separator is a comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("cs-CZ");
+            try
+            { RulesProcess.Process(); }
+            finally
+            { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal(true, light.Value);
             Assert.Same(light, changed);
@@ -37,15 +44,20 @@ namespace HomeTech.Tests
         }
 
         [Fact]
-        public void IfOnAnIntegerSensorThatHoldsSetsTheComputedValue()
+        public void IfOnAnIntegerSensorThatHoldsSetsTheComputedValueAndCallsOnNewValueOfAnOutSensor()
         {
             Load(("Count.txt", new[] {
                 "#INTERVAL 0",
                 "#IF", "Room.Count.Value >= 42", "#THEN", "Hall.Count.Value = Room.Count.Value + 1", "#END" }));
+            HomeSensor count = Device("Hall").Sensors[0];
+            HomeSensor changed = null;
+            count.flags = HomeSensor.EnFlags.OUT;
+            count.OnNewValue = sensor => changed = sensor;
 
             RulesProcess.Process();
 
             Assert.Equal(43, Value("Hall", "Count"));
+            Assert.Same(count, changed);
         }
 
         [Fact]

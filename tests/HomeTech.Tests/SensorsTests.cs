@@ -68,6 +68,10 @@ namespace HomeTech.Tests
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 }, Value("Room", "Bytes10"));
             Assert.Equal(new byte[] { 0xAA, 0xBB }, Value("Room", "BytesX"));
             Assert.Equal("HO", Value("Room", "StringX"));
+
+            // A shorter BytesX payload after a longer one, behind seven empty slots.
+            Receive("0D011234" + "00000000000000" + "3101AA");
+            Assert.Equal(new byte[] { 0xAA }, Value("Room", "BytesX"));
         }
 
         [Fact]
@@ -99,8 +103,8 @@ namespace HomeTech.Tests
         {
             LoadRoomAndHall();
 
-            // A name up to the byte 1, the unit, one byte more: "T" in [°C], then "H" in [%].
-            Receive("0B021234" + "54010100" + "48010200");
+            // A name up to the byte 1, a flag byte, the unit: "T" in [°C], then "H" in [%].
+            Receive("0B021234" + "54010001" + "48010002");
 
             var room = Device("Room");
             Assert.Equal(("T", "[°C]"), (room.Sensors[0].Name, room.Sensors[0].Units));

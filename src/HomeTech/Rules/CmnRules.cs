@@ -113,9 +113,11 @@ namespace HomeTech.Rules
 				else
 				{
 					RuleItem cc = new RuleItem { RuleType = RuleBase.EnRuleType.Item };
-					// A condition must contain '=', '<' or '>'. Consecutive operator characters
-					// form one operator, e.g. "temp>=20" splits as "temp", ">=", "20".
+					// A condition must contain '=', '<' or '>' with a right side after it; other lines
+					// are skipped. Consecutive operator characters form one operator, e.g. "temp>=20"
+					// splits as "temp", ">=", "20".
 					int b1 = line.IndexOfAny(hlavniOperace);
+					if (b1 < 0 || hlavniOperace.Contains(line[line.Length - 1])) { continue; }
 					int b2 = b1 + 1;
 					while (hlavniOperace.Contains(line[b2]))
 					{ b2++; }

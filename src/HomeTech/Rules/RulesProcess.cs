@@ -197,12 +197,22 @@ namespace HomeTech.Rules
                     }
                     break;
                 case HomeSensor.EnDataType.Integer:
-                    sensor.Value = Convert.ToInt32(valueStr);
+                    sensor.ValueNew = Convert.ToInt32(valueStr);
+                    if ((int)sensor.ValueNew != (int)sensor.Value)
+                    {
+                        sensor.Value = (int)sensor.ValueNew;
+                        valueChanged = true;
+                    }
                     break;
                 case HomeSensor.EnDataType.DateTime:
                     {
                         double dVal = double.Parse(valueStr, Global.ConstsOthers.CultureInfoUS);
-                        sensor.Value = new DateTime(2000, 1, 1, 0, 0, 0) + TimeSpan.FromSeconds(dVal);
+                        sensor.ValueNew = new DateTime(2000, 1, 1, 0, 0, 0) + TimeSpan.FromSeconds(dVal);
+                        if ((DateTime)sensor.ValueNew != (DateTime)sensor.Value)
+                        {
+                            sensor.Value = (DateTime)sensor.ValueNew;
+                            valueChanged = true;
+                        }
                     }
                     break;
             }

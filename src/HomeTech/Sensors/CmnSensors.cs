@@ -253,9 +253,8 @@ namespace HomeTech.Sensors
 		/// </summary>
 		public static void LoadSensorsFiles(string path)
 		{
-			// Only devices is cleared; devicesOC keeps earlier entries and a reload adds
-			// duplicates.
 			devices.Clear();
+			devicesOC.Clear();
 			var files = Directory.GetFiles(path);
 			foreach (var fileShort in files)
 			{
@@ -395,8 +394,10 @@ namespace HomeTech.Sensors
 					while (pos < paket.Length && paket[pos] != 1)
 					{ build.Append((char)paket[pos++]); }
 					device.Sensors[aa].Name = build.ToString();
-					if (!Fits(paket, pos, 2))
+					if (!Fits(paket, pos, 3))
 					{ break; }
+					// Skips the byte 1 that ends the name.
+					pos++;
 					byte flag = paket[pos++];
 					byte unit = paket[pos++];
 
@@ -425,8 +426,6 @@ namespace HomeTech.Sensors
 							break;
 					}
 
-					// Skips one further byte after the unit before the next name.
-					pos++;
 					aa++;
 				}
 			}
@@ -556,10 +555,10 @@ namespace HomeTech.Sensors
 						{ eventFull = true; }
 						sensor.DataType = HomeSensor.EnDataType.Bytes;
 						var len = paket[pos];
-						if (sensor.ValueNew == null || ((byte[])sensor.ValueNew).Length < len)
+						if (sensor.ValueNew == null || ((byte[])sensor.ValueNew).Length != len)
 						{ sensor.ValueNew = new byte[len]; }
 						Array.Copy(paket, pos + 1, (byte[])sensor.ValueNew, 0, len);
-						if (sensor.Value == null || ((byte[])sensor.Value).Length < len)
+						if (sensor.Value == null || ((byte[])sensor.Value).Length != len)
 						{ sensor.Value = new byte[len]; }
 						if (!((byte[])sensor.ValueNew).SequenceEqual((byte[])sensor.Value))
 						{
@@ -626,7 +625,7 @@ namespace HomeTech.Sensors
 				case HomeSensor.EnDataType.Bool:
 					return ((bool)sensor.Value == false ? "FALSE" : "TRUE");
 				case HomeSensor.EnDataType.Double:
-					return ((double)sensor.Value).ToString();
+					return ((double)sensor.Value).ToString(ConstsOthers.CultureInfoUS);
 				case HomeSensor.EnDataType.Integer:
 					return ((int)sensor.Value).ToString();
 				case HomeSensor.EnDataType.Bytes:
