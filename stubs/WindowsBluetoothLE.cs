@@ -244,6 +244,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public class GattWriteResult
     {
+        public GattCommunicationStatus Status { get; set; }
     }
 
     public class GattValueChangedEventArgs
@@ -251,7 +252,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public IBuffer CharacteristicValue { get; set; }
     }
 
-    public class GattDeviceService
+    public class GattDeviceService : IDisposable
     {
         readonly List<GattCharacteristic> characteristics;
 
@@ -267,6 +268,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync()
         {
             return Task.FromResult(new GattCharacteristicsResult { Status = GattCommunicationStatus.Success, Characteristics = characteristics });
+        }
+
+        public void Dispose()
+        {
+            Session.Dispose();
         }
     }
 
@@ -302,7 +308,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public Task<GattWriteResult> WriteClientCharacteristicConfigurationDescriptorWithResultAsync(GattClientCharacteristicConfigurationDescriptorValue value)
         {
             subscribed = value == GattClientCharacteristicConfigurationDescriptorValue.Notify;
-            return Task.FromResult(new GattWriteResult());
+            return Task.FromResult(new GattWriteResult { Status = GattCommunicationStatus.Success });
         }
 
         /// <summary>

@@ -35,6 +35,14 @@ namespace HomeTech.Tests
         [Fact]
         public async Task ConnectReadSendNotifyAndDisconnect()
         {
+            // A board whose Main service lacks Info and Data: reading gives null and sending false.
+            StandInPeripheral.InRange.Add(new StandInPeripheral { Address = 0x0102, Services = new List<GattDeviceService> { new GattDeviceService(Guid.Parse(ConstsCommun.devBLE.services[0].guidStr)) } });
+            CmnBleConnect.selectDevInfo = new DeviceInfo { Address = "0000000000000102" };
+            CmnMain.Connect();
+            Assert.Null(await CmnMain.ReadData(ConstsCommun.EnCommunData.DevInfoBase));
+            Assert.False(await CmnMain.SendRequestToData(ConstsCommun.EnCommunData.InfoItems));
+            CmnMain.DisConnect();
+
             var info = new GattCharacteristic(GuidOf("Info"), GattCharacteristicProperties.Read) { Value = new byte[] { 1, 2, 3 } };
             var data = new GattCharacteristic(GuidOf("Data"), GattCharacteristicProperties.Write | GattCharacteristicProperties.Notify);
             var service = new GattDeviceService(Guid.Parse(ConstsCommun.devBLE.services[0].guidStr), info, data);
@@ -60,6 +68,11 @@ namespace HomeTech.Tests
             CmnMain.DisConnect();
             Assert.Equal(ConstsCommun.EnCommunState.DisConnect, states[^1]);
             Assert.Equal(GattSessionStatus.Closed, service.Session.SessionStatus);
+
+            // A search stopped while connected leaves no state listener for the disconnection.
+            CmnMain.Connect();
+            CmnMain.SearchStop();
+            CmnMain.DisConnect();
         }
     }
 }

@@ -68,8 +68,9 @@ namespace XUtils.BLE
             if (OnAdvsPacket != null)
             {
                 // GetBytes gives the 64-bit address in little-endian order on Windows; it is
-                // reversed below so the string reads most significant byte first.
+                // reversed so the string reads most significant byte first.
                 byte[] byts = BitConverter.GetBytes(eventArgs.BluetoothAddress);
+                Array.Reverse(byts, 0, byts.Length);
 
                 // Loop through the Advertisement members (they are all in raw format).
                 if (eventArgs.Advertisement.DataSections != null)
@@ -88,10 +89,6 @@ namespace XUtils.BLE
                                 reader.ReadBytes(temp);
                             }
 
-                            // The address bytes are reversed again for every manufacturer section,
-                            // so with two such sections in one advertisement the second report
-                            // carries the address in the original order.
-                            Array.Reverse(byts, 0, byts.Length);
                             // The last argument is always 0 here.
                             OnAdvsPacket(BytesUtils01.BytesToString(byts), eventArgs.Advertisement.LocalName, temp, 0);
                         }
@@ -107,6 +104,8 @@ namespace XUtils.BLE
         {
             if (OnDeviceState != null) OnDeviceState(BLEConsts.EnState.Connecting);
 
+            // A device still connected is released first.
+            DisConnect();
             devBLEActual = devBLE;
 
             // Reverses the string-to-bytes order used when reporting, turning the displayed
@@ -154,14 +153,16 @@ namespace XUtils.BLE
                                 if (characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify))
                                 {
                                     characteristic.ValueChanged += CharacteristicOnValueChanged;
-                                    // The write result is not checked, so a failed subscription
-                                    // still ends in ServsCharsDiscovered.
+                                    // A failed subscription fails the connect.
                                     GattWriteResult writeResult = await characteristic.WriteClientCharacteristicConfigurationDescriptorWithResultAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+                                    if (writeResult.Status != GattCommunicationStatus.Success) return false;
                                 }
                             }
                         }
                     }
                 }
+                else
+                { gattService.Dispose(); }
             }
 
             // Reaching this point means discovery finished, not that every configured service or
@@ -196,16 +197,15 @@ namespace XUtils.BLE
         }
 
         /// <summary>
-        /// Called on a WinRT thread; OnDeviceState is invoked without a null check here, unlike in
-        /// Connect.
+        /// Called on a WinRT thread.
         /// </summary>
         private static void BluetoothLeDeviceOnConnectionStatusChanged(BluetoothLEDevice sender, object args)
         {
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Connected)
-                OnDeviceState(BLEConsts.EnState.Connected);
+                OnDeviceState?.Invoke(BLEConsts.EnState.Connected);
 
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
-                OnDeviceState(BLEConsts.EnState.Disconnected);
+                OnDeviceState?.Invoke(BLEConsts.EnState.Disconnected);
         }
 
         /// <summary>
@@ -221,9 +221,12 @@ namespace XUtils.BLE
                     if (sender == characteristic.bleChar)
                     {
                         // An Indicate or Notify reported that the value has changed.
-                        var dataReader = DataReader.FromBuffer(args.CharacteristicValue);
-                        byte[] data = new byte[dataReader.UnconsumedBufferLength];
-                        dataReader.ReadBytes(data);
+                        byte[] data = null;
+                        using (DataReader dataReader = DataReader.FromBuffer(args.CharacteristicValue))
+                        {
+                            data = new byte[dataReader.UnconsumedBufferLength];
+                            dataReader.ReadBytes(data);
+                        }
 
                         if (characteristic.OnReceiveData != null) characteristic.OnReceiveData(data);
                         // The per-characteristic handler runs before the global one.
@@ -246,6 +249,7 @@ namespace XUtils.BLE
             var dataV = data.AsBuffer();
 
             // bleChar is null for a configured characteristic that discovery did not match.
+            if (charac.bleChar == null) return false;
             var status = await ((GattCharacteristic)charac.bleChar).WriteValueAsync(dataV);
 
             return status == GattCommunicationStatus.Success;
@@ -259,8 +263,10 @@ namespace XUtils.BLE
             var charac = service.chars.FirstOrDefault(item => item.Name == charName);
             if (charac == null) return null;
 
-            // Null is returned both when the names are unknown and when the read fails.
+            // Null is returned when the names are unknown, the characteristic was not discovered
+            // or the read fails.
             byte[] data = null;
+            if (charac.bleChar == null) return null;
 
             var status1 = await ((GattCharacteristic)charac.bleChar).ReadValueAsync();
             if (status1.Status == GattCommunicationStatus.Success)

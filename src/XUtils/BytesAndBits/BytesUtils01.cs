@@ -35,8 +35,8 @@ namespace XUtils.BytesAndBits
         {
         vSB.Append(values[i].ToString("X2"));
         // With pointAfter 2 and 6 bytes this gives "AABB.CCDD.EEFF"; the separator is left off
-        // near the end of the array, not the end of the from..to range.
-        if (((0 < i) && ((i + 1) % pointAfter) == 0) && (i < (values.Length) - 2))
+        // after the last byte of the from..to range.
+        if ((((i + 1) % pointAfter) == 0) && (i < to))
           { vSB.Append(separator); }
         }
       return vSB.ToString();
