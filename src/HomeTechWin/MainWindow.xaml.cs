@@ -223,7 +223,7 @@ namespace HomeTechWin
       // unchanged.
       DeviceInfo selectDevice = (DeviceInfo)lvBleFound.SelectedItem;
       if (selectDevice == null) { return; }
-      lMainIC.Content = selectDevice.Address + " / " + selectDevice.Address + " / " + selectDevice.SerNum;
+      lMainIC.Content = selectDevice.Name + " / " + selectDevice.Address + " / " + selectDevice.SerNum;
       CmnBleConnect.selectDevInfo = selectDevice;
     }
     
