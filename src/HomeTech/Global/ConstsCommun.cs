@@ -26,15 +26,15 @@ namespace HomeTech.Global
             services = new List<DevService>() {
                 new DevService() {
                     guidStr = "b4be1900-ebad-4ace-b67f-993ed9974d4e",
-                    Name = "Main",
+                    Name = BleServsNames.Main,
                     chars = new List<DevCharacteristic>() {
                         new DevCharacteristic(){
-                            Name = "Info", 
+                            Name = BleCharsNames.Info,
                             type = DevCharacteristic.EnType.None, 
                             guidStr = "b4be1901-ebad-4ace-b67f-993ed9974d4e"
                         },
                         new DevCharacteristic(){
-                            Name = "Data", 
+                            Name = BleCharsNames.Data,
                             type = DevCharacteristic.EnType.Notify, 
                             guidStr = "b4be1905-ebad-4ace-b67f-993ed9974d4e"
                         },

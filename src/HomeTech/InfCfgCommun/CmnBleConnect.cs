@@ -36,11 +36,11 @@ namespace HomeTech.InfCfgCommun
 		{
 			// Only manufacturer-specific records qualify: two 0xFF bytes followed by the ASCII
 			// marker "HT" at pos+2 and pos+3.
-			if (advsPacket[pos + 0] != 0xFF) { return; }
-			if (advsPacket[pos + 1] != 0xFF) { return; }
+			if (advsPacket[pos + 0] != ConstsCommun.BLE_ID_FIRST) { return; }
+			if (advsPacket[pos + 1] != ConstsCommun.BLE_ID_SECOND) { return; }
 
-			if (advsPacket[pos + 2] != 'H') { return; }
-			if (advsPacket[pos + 3] != 'T') { return; }
+			if (advsPacket[pos + 2] != ConstsCommun.BLE_PROJECT_FIRST) { return; }
+			if (advsPacket[pos + 3] != ConstsCommun.BLE_PROJECT_SECOND) { return; }
 
 			// A device seen again keeps its first name and serial number; only its counter and
 			// display are refreshed.
@@ -99,7 +99,7 @@ namespace HomeTech.InfCfgCommun
 			// The request type is ignored; the same single byte is always written to the "Data"
 			// characteristic.
 			byte[] data = new byte[] { 65 };
-			bool done = await BLEMain.WriteData("Main", "Data", data);
+			bool done = await BLEMain.WriteData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Data, data);
 			return done;
 		}
 
@@ -112,7 +112,7 @@ namespace HomeTech.InfCfgCommun
 
 		public static async Task<byte[]> ReadData(ConstsCommun.EnCommunData type)
 		{
-			byte[] data = await BLEMain.ReadData("Main", "Info");
+			byte[] data = await BLEMain.ReadData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Info);
 
 			return data;
 		}

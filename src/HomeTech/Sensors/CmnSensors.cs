@@ -35,8 +35,8 @@ namespace HomeTech.Sensors
 		{ get { return "Name: " + Name + " / SerNum: " + SerNum.BytesToString(); } }
 
 		public string Time
-		{ get { return "Time(s) Update: " + TimeLastUpdate.ToString("HH'h'mm'm'ss's ('dd'd'MM'm'yyyy'r)'") 
-						   + " / "        + "Lost: "        + TimeLost.ToString("hh'h'mm'm'ss's'"); } }
+		{ get { return "Time(s) Update: " + TimeLastUpdate.ToString(ConstsOthers.DateTimeFormat) 
+						   + " / "        + "Lost: "        + TimeLost.ToString(ConstsOthers.TimeSpanFormat); } }
 		
 		string packet;
 		public string Packet 
@@ -132,8 +132,8 @@ namespace HomeTech.Sensors
 			return "Name: " + Name 
 				 + (string.IsNullOrWhiteSpace(Units) ? "" : " " + Units)
 				 + " / Value: " + ValueAsString() + " (" + DataType.ToString() + ")"
-				 + " / Changed: " + (TimeLastChange.ToString("HH'h'mm'm'ss's ('dd'd'MM'm'yyyy'r)'"))
-				 + " / Update: " + (TimeLastUpdate.ToString("HH'h'mm'm'ss's ('dd'd'MM'm'yyyy'r)'"));
+				 + " / Changed: " + (TimeLastChange.ToString(ConstsOthers.DateTimeFormat))
+				 + " / Update: " + (TimeLastUpdate.ToString(ConstsOthers.DateTimeFormat));
 		}
 
 		public DelNewValue OnNewValue = null;
@@ -372,7 +372,7 @@ namespace HomeTech.Sensors
 				int aa = 0;
 				// The length byte limits the walk, and 0xFF ends the list early.
 				int len = Math.Min((int)paket[0], paket.Length);
-				while (pos < len && paket[pos] != 0xFF && aa < device.Sensors.Count)
+				while (pos < len && paket[pos] != (byte)ConstsSensors.EnSensorDataType.End && aa < device.Sensors.Count)
 				{
 					// Sensors are matched by order, so the Nth item in the packet goes to the Nth
 					// sensor loaded from file.
@@ -444,7 +444,7 @@ namespace HomeTech.Sensors
 				return (false);
 			}
 			// Type byte 0 means an empty slot; it uses one byte and changes nothing.
-			if (paket[pos] == 0)
+			if (paket[pos] == (byte)ConstsSensors.EnSensorDataType.None)
 			{
 				pos = pos + 1;
 				return (false);

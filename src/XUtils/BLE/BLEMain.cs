@@ -79,7 +79,7 @@ namespace XUtils.BLE
                     {
                         // Only manufacturer-specific data sections (type 0xFF) are reported; all
                         // other section types are ignored.
-                        if (item.DataType == 0xFF)
+                        if (item.DataType == (byte)BLEConsts.EnAdvsPaketBlock.ManufSpecData)
                         {
                             // Read the bytes
                             byte[] temp = null;
