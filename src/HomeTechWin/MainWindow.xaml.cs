@@ -243,8 +243,7 @@ namespace HomeTechWin
       }
       if (state == ConstsCommun.EnCommunState.DevReady)
       {
-        byte[] dataBase = await CmnMain.ReadData(ConstsCommun.EnCommunData.DevInfoBase);
-        dataBase = dataBase;
+        await CmnMain.ReadData(ConstsCommun.EnCommunData.DevInfoBase);
       }
     }
 
@@ -257,7 +256,7 @@ namespace HomeTechWin
 
     private async void ButtonSendTestICOnClick(object sender, RoutedEventArgs e)
     {
-      bool done = await CmnMain.SendRequestToData(ConstsCommun.EnCommunData.InfoItems);
+      await CmnMain.SendRequestToData(ConstsCommun.EnCommunData.InfoItems);
     }
     
     private void InfoAndConfigTimerOnTick()

@@ -19,9 +19,9 @@ namespace HomeTech.HomeCommun
                 byte[] messageBin = Encoding.ASCII.GetBytes(messageStr);
                 try
                 {
-                    int pocet = await udpClient.SendAsync(messageBin, messageBin.Length, ipEndPoint);
+                    await udpClient.SendAsync(messageBin, messageBin.Length, ipEndPoint);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }

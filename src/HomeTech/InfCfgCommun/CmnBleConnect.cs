@@ -99,8 +99,7 @@ namespace HomeTech.InfCfgCommun
 			// The request type is ignored; the same single byte is always written to the "Data"
 			// characteristic.
 			byte[] data = new byte[] { 65 };
-			bool done = await BLEMain.WriteData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Data, data);
-			return done;
+			return await BLEMain.WriteData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Data, data);
 		}
 
 		public static void OnServCharReceiveData(string servName, string charName, byte[] data)
@@ -112,9 +111,7 @@ namespace HomeTech.InfCfgCommun
 
 		public static async Task<byte[]> ReadData(ConstsCommun.EnCommunData type)
 		{
-			byte[] data = await BLEMain.ReadData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Info);
-
-			return data;
+			return await BLEMain.ReadData(ConstsCommun.BleServsNames.Main, ConstsCommun.BleCharsNames.Info);
 		}
 
 		#endregion

@@ -48,8 +48,7 @@ namespace HomeTech.Rules
                         //pokud jeden z prvku je Integer, pocitam jako integer
                         if (dataType == HomeSensor.EnDataType.Integer || dataType == HomeSensor.EnDataType.DateTime)
                         {
-                            var obj = dataTable.Compute(rightSideStr, "");
-                            rightSideStr = obj.ToString().Replace(',', '.');
+                            rightSideStr = dataTable.Compute(rightSideStr, "").ToString().Replace(',', '.');
                         }
 
                         if (ifthen == RuleBase.EnRuleType.If)
@@ -192,7 +191,7 @@ namespace HomeTech.Rules
                     sensor.ValueNew = Convert.ToBoolean(valueStr.ToLower());
                     if ((bool)sensor.ValueNew != (bool)sensor.Value)
                     {
-                        sensor.Value = (bool)sensor.ValueNew;
+                        sensor.Value = sensor.ValueNew;
                         valueChanged = true;
                     }
                     break;
@@ -200,7 +199,7 @@ namespace HomeTech.Rules
                     sensor.ValueNew = Convert.ToInt32(valueStr);
                     if ((int)sensor.ValueNew != (int)sensor.Value)
                     {
-                        sensor.Value = (int)sensor.ValueNew;
+                        sensor.Value = sensor.ValueNew;
                         valueChanged = true;
                     }
                     break;
@@ -210,7 +209,7 @@ namespace HomeTech.Rules
                         sensor.ValueNew = new DateTime(2000, 1, 1, 0, 0, 0) + TimeSpan.FromSeconds(dVal);
                         if ((DateTime)sensor.ValueNew != (DateTime)sensor.Value)
                         {
-                            sensor.Value = (DateTime)sensor.ValueNew;
+                            sensor.Value = sensor.ValueNew;
                             valueChanged = true;
                         }
                     }
@@ -228,12 +227,10 @@ namespace HomeTech.Rules
         {
             if (dataType == HomeSensor.EnDataType.Bytes || dataType == HomeSensor.EnDataType.Bool)
             {
-                string leftS = left;
-                string rightS = right;
                 switch (oper)
                 {
-                    case "=": return leftS == rightS;
-                    case "<>": return leftS != right;
+                    case "=": return left == right;
+                    case "<>": return left != right;
                 }
             }
             else if (dataType == HomeSensor.EnDataType.Integer || dataType == HomeSensor.EnDataType.Double || dataType == HomeSensor.EnDataType.DateTime)
@@ -243,10 +240,8 @@ namespace HomeTech.Rules
 
                 if (dataType == HomeSensor.EnDataType.Integer)
                 {
-                    int leftInt = (int)dataTable.Compute(left, "");
-                    int rightInt = (int)dataTable.Compute(right, "");
-                    leftD = (decimal)leftInt;
-                    rightD = (decimal)rightInt;
+                    leftD = (int)dataTable.Compute(left, "");
+                    rightD = (int)dataTable.Compute(right, "");
                 }
                 if (dataType == HomeSensor.EnDataType.DateTime || dataType == HomeSensor.EnDataType.Double)
                 {

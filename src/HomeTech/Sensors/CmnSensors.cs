@@ -326,7 +326,7 @@ namespace HomeTech.Sensors
 					sensor.Value = (parts.Length == 2 ? new byte[0] : parts[2].StringToBytes());
 					break;
 				case HomeSensor.EnDataType.String:
-					sensor.Value = (parts.Length == 2 ? string.Empty : (object)(parts[2]));
+					sensor.Value = (parts.Length == 2 ? string.Empty : parts[2]);
 					break;
 				case HomeSensor.EnDataType.DateTime:
 					// Not decode from data - only set actual date
@@ -371,7 +371,7 @@ namespace HomeTech.Sensors
 				pos += 4;
 				int aa = 0;
 				// The length byte limits the walk, and 0xFF ends the list early.
-				int len = Math.Min((int)paket[0], paket.Length);
+				int len = Math.Min(paket[0], paket.Length);
 				while (pos < len && paket[pos] != (byte)ConstsSensors.EnSensorDataType.End && aa < device.Sensors.Count)
 				{
 					// Sensors are matched by order, so the Nth item in the packet goes to the Nth
@@ -385,7 +385,7 @@ namespace HomeTech.Sensors
 				StringBuilder build = new StringBuilder();
 				pos += 4;
 				int aa = 0;
-				int len = Math.Min((int)paket[0], paket.Length);
+				int len = Math.Min(paket[0], paket.Length);
 				while (pos < len && paket[pos] != 0xFF && aa < device.Sensors.Count)
 				{
 					build.Clear();
@@ -495,7 +495,7 @@ namespace HomeTech.Sensors
 						{ eventFull = true; }
 						sensor.DataType = HomeSensor.EnDataType.Bool;
 						sensor.ValueNew = (paket[pos] == 0 ? false : true);
-						sensor.Value = (bool)sensor.ValueNew;
+						sensor.Value = sensor.ValueNew;
 						sensor.TimeLastChange = DateTime.Now;
 						pos = pos + 1;
 						break;
@@ -521,10 +521,10 @@ namespace HomeTech.Sensors
 						if (type == ConstsSensors.EnSensorDataType.UInt16)
 						{
 							// Big-endian: bytes 0x01, 0x2C give 300.
-							sensor.ValueNew = (int)(paket[pos] * 256 + paket[pos + 1]);
+							sensor.ValueNew = paket[pos] * 256 + paket[pos + 1];
 							pos = pos + 2;
 						}
-						sensor.Value = (int)sensor.ValueNew;
+						sensor.Value = sensor.ValueNew;
 						sensor.TimeLastChange = DateTime.Now;
 						break;
 					}
@@ -576,18 +576,16 @@ namespace HomeTech.Sensors
 						sensor.DataType = HomeSensor.EnDataType.String;
 						if (sensor.ValueNew == null)
 						{ sensor.ValueNew = ""; }
-						var valueNew = "";
 						var len = paket[pos];
 						var valueBA = new byte[len];
 						Array.Copy(paket, pos + 1, valueBA, 0, len);
 						// Text is decoded with the platform default encoding.
-						valueNew = Encoding.Default.GetString(valueBA);
-						sensor.ValueNew = valueNew;
+						sensor.ValueNew = Encoding.Default.GetString(valueBA);
 						if (sensor.Value == null)
 						{ sensor.Value = ""; }
 						if ((string)sensor.ValueNew != (string)sensor.Value)
 						{
-							sensor.Value = (string)sensor.ValueNew;
+							sensor.Value = sensor.ValueNew;
 							sensor.TimeLastChange = DateTime.Now;
 						}
 						pos = pos + (len + 1);
@@ -600,12 +598,10 @@ namespace HomeTech.Sensors
 						{ eventFull = true; }
 						sensor.DataType = HomeSensor.EnDataType.Double;
 						// Big-endian hundredths, unsigned: 0x09, 0xC4 gives 2500, read as 25.00.
-						int valu = paket[pos] * 256 + paket[pos+1];
+						int hundredths = paket[pos] * 256 + paket[pos+1];
 						pos = pos + 2;
-						double valu2 = valu;
-						valu2 /= 100;
-						sensor.ValueNew = valu2;
-						sensor.Value = (double)sensor.ValueNew;
+						sensor.ValueNew = hundredths / 100d;
+						sensor.Value = sensor.ValueNew;
 						sensor.TimeLastChange = DateTime.Now;
 						break;
 					}

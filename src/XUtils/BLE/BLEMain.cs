@@ -127,8 +127,7 @@ namespace XUtils.BLE
                 return false;
             }
 
-            var servicesActual = gattServices.Services;
-            foreach (var gattService in servicesActual)
+            foreach (var gattService in gattServices.Services)
             {
                 // Services are matched by comparing the guidStr text with Guid.ToString(), which
                 // is lowercase with hyphens; a differently formatted guidStr never matches.
@@ -140,8 +139,7 @@ namespace XUtils.BLE
                     var characteristics = await gattService.GetCharacteristicsAsync();
                     if (characteristics.Status == GattCommunicationStatus.Success)
                     {
-                        var characteristicsActual = characteristics.Characteristics;
-                        foreach (var characteristic in characteristicsActual)
+                        foreach (var characteristic in characteristics.Characteristics)
                         {
                             var character = service.chars.FirstOrDefault(item => item.guidStr == characteristic.Uuid.ToString());
                             if (character != null)
@@ -246,11 +244,9 @@ namespace XUtils.BLE
             var charac = service.chars.FirstOrDefault(item => item.Name == charName);
             if (charac == null) return false;
 
-            var dataV = data.AsBuffer();
-
             // bleChar is null for a configured characteristic that discovery did not match.
             if (charac.bleChar == null) return false;
-            var status = await ((GattCharacteristic)charac.bleChar).WriteValueAsync(dataV);
+            var status = await ((GattCharacteristic)charac.bleChar).WriteValueAsync(data.AsBuffer());
 
             return status == GattCommunicationStatus.Success;
         }

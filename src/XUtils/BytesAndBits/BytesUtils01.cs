@@ -21,7 +21,7 @@ namespace XUtils.BytesAndBits
     /// <param name="from"></param>
     /// <param name="to"></param>
     /// <returns></returns>
-    public static string BytesToStringSeparated(byte[] values, int pointAfter, char separator = (char)'.', int from = 0, int to = 0)
+    public static string BytesToStringSeparated(byte[] values, int pointAfter, char separator = '.', int from = 0, int to = 0)
       {
       // Builds two uppercase hex digits per byte, adding the separator after every pointAfter
       // bytes.
