@@ -61,14 +61,14 @@ namespace HomeTech.Rules
 		public static void LoadRuleFiles(string path)
 		{
 			var files = Directory.GetFiles(path);
-			foreach (var fileShort in files)
+			foreach (var filePath in files)
 			{
-				if (Path.GetFileNameWithoutExtension(fileShort).StartsWith("!"))
+				if (Path.GetFileNameWithoutExtension(filePath).StartsWith("!"))
 				{ continue; }
 
-				var lines = File.ReadAllLines(fileShort);
+				var lines = File.ReadAllLines(filePath);
 				var rulesF = RulesMain.ParseRules(lines);
-				rulesF.FileName = Path.GetFileNameWithoutExtension(fileShort);
+				rulesF.FileName = Path.GetFileNameWithoutExtension(filePath);
 				rules.Add(rulesF);
 			}
 
@@ -81,7 +81,7 @@ namespace HomeTech.Rules
 		/// </summary>
 		private static RulesFile ParseRules(string[] lines)
 		{
-			RulesFile aa = new RulesFile();
+			RulesFile rulesFile = new RulesFile();
 			foreach (var lineIn in lines)
 			{
 				var line = lineIn.Trim();
@@ -93,43 +93,43 @@ namespace HomeTech.Rules
 					{
 						// The text after the first space is parsed, e.g. "#INTERVAL 30" gives 30
 						// s. A malformed value is ignored and the default stays.
-						var parts = line.Substring(line.IndexOf(' '));
-						aa.tsInterval = TimeSpan.FromSeconds(int.Parse(parts));
+						var intervalStr = line.Substring(line.IndexOf(' '));
+						rulesFile.tsInterval = TimeSpan.FromSeconds(int.Parse(intervalStr));
 					}
 					catch { }
 					continue;
 				}
 
-				RuleBase bb = null;
+				RuleBase rule = null;
 
 				if (line.StartsWith("@"))
-				{ bb = new RuleCmd { RuleType = RuleBase.EnRuleType.Cmd, Cmd = line }; }
+				{ rule = new RuleCmd { RuleType = RuleBase.EnRuleType.Cmd, Cmd = line }; }
 				else if (line == "#IF")
-				{ bb = new RuleBase { RuleType = RuleBase.EnRuleType.If }; }
+				{ rule = new RuleBase { RuleType = RuleBase.EnRuleType.If }; }
 				else if (line == "#THEN")
-				{ bb = new RuleBase { RuleType = RuleBase.EnRuleType.Then }; }
+				{ rule = new RuleBase { RuleType = RuleBase.EnRuleType.Then }; }
 				else if (line == "#END")
-				{ bb = new RuleBase { RuleType = RuleBase.EnRuleType.End }; }
+				{ rule = new RuleBase { RuleType = RuleBase.EnRuleType.End }; }
 				else
 				{
-					RuleItem cc = new RuleItem { RuleType = RuleBase.EnRuleType.Item };
+					RuleItem ruleItem = new RuleItem { RuleType = RuleBase.EnRuleType.Item };
 					// A condition must contain '=', '<' or '>' with a right side after it; other lines
 					// are skipped. Consecutive operator characters form one operator, e.g. "temp>=20"
 					// splits as "temp", ">=", "20".
-					int b1 = line.IndexOfAny(hlavniOperace);
-					if (b1 < 0 || hlavniOperace.Contains(line[line.Length - 1])) { continue; }
-					int b2 = b1 + 1;
-					while (hlavniOperace.Contains(line[b2]))
-					{ b2++; }
-					cc.Operation = line.Substring(b1, b2 - b1).Trim();
-					cc.LeftSide = line.Substring(0, b1).Trim();
-					cc.RightSide = line.Substring(b2).Trim();
-					bb = cc;
+					int operStart = line.IndexOfAny(hlavniOperace);
+					if (operStart < 0 || hlavniOperace.Contains(line[line.Length - 1])) { continue; }
+					int operEnd = operStart + 1;
+					while (hlavniOperace.Contains(line[operEnd]))
+					{ operEnd++; }
+					ruleItem.Operation = line.Substring(operStart, operEnd - operStart).Trim();
+					ruleItem.LeftSide = line.Substring(0, operStart).Trim();
+					ruleItem.RightSide = line.Substring(operEnd).Trim();
+					rule = ruleItem;
 				}
-				if (bb != null)
-				{ aa.rules.Add(bb); }
+				if (rule != null)
+				{ rulesFile.rules.Add(rule); }
 			}
-			return aa;
+			return rulesFile;
 		}
 	}
 

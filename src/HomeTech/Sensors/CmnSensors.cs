@@ -164,36 +164,36 @@ namespace HomeTech.Sensors
 		{
 			lock (lockQueue)
 			{
-				byte[] aa = null;
+				byte[] buffer = null;
 				if (tempQueue.Count == 0)
-				{ aa = new byte[100]; }
+				{ buffer = new byte[100]; }
 				else
-				{ aa = tempQueue.Dequeue(); }
-				Array.Copy(data, pos, aa, 0, count);
-				inQueue.Enqueue(aa);
+				{ buffer = tempQueue.Dequeue(); }
+				Array.Copy(data, pos, buffer, 0, count);
+				inQueue.Enqueue(buffer);
 			}
 		}
 
 		public static void FromQueue()
 		{
 			// Drains at most ten packets per call so one call cannot run indefinitely.
-			for (int aa = 10; aa > 0 && inQueue.Count > 0; aa--)
+			for (int packetsLeft = 10; packetsLeft > 0 && inQueue.Count > 0; packetsLeft--)
 			{
 				lock (lockQueue)
 				{
-					byte[] bb = null;
+					byte[] buffer = null;
 					if (inQueue.Count > 0)
-					{ bb = inQueue.Dequeue(); }
+					{ buffer = inQueue.Dequeue(); }
 					// Lock order is lockQueue then lockSensorsData; other code taking both must
 					// use the same order.
 					lock (SensorsData.lockSensorsData)
 					{
-						SensorsData.DataReceived(bb, 0);
+						SensorsData.DataReceived(buffer, 0);
 					}
 					// The buffer is zeroed before reuse so stale bytes from a longer packet do not
 					// look like sensor data after a shorter one.
-					Array.Clear(bb, 0, bb.Length);
-					tempQueue.Enqueue(bb);
+					Array.Clear(buffer, 0, buffer.Length);
+					tempQueue.Enqueue(buffer);
 				}
 			}
 		}
@@ -256,12 +256,12 @@ namespace HomeTech.Sensors
 			devices.Clear();
 			devicesOC.Clear();
 			var files = Directory.GetFiles(path);
-			foreach (var fileShort in files)
+			foreach (var filePath in files)
 			{
-				if (Path.GetFileNameWithoutExtension(fileShort).StartsWith("!"))
+				if (Path.GetFileNameWithoutExtension(filePath).StartsWith("!"))
 				{ continue; }
 
-				var lines = File.ReadAllLines(fileShort);
+				var lines = File.ReadAllLines(filePath);
 				foreach (var line in lines)
 				{
 					if (line.StartsWith("!"))
@@ -351,9 +351,9 @@ namespace HomeTech.Sensors
 					// byte 1 the packet kind.
 					if (!Fits(paket, pos + 2, deviceIn.SerNum.Length))
 					{ return false;}
-					for(int aa=0; aa<deviceIn.SerNum.Length; aa++)
+					for(int i=0; i<deviceIn.SerNum.Length; i++)
 					{
-						if (deviceIn.SerNum[aa] != paket[pos + 2 + aa])
+						if (deviceIn.SerNum[i] != paket[pos + 2 + i])
 						{ return false;}
 					}
 					return true;
@@ -369,31 +369,31 @@ namespace HomeTech.Sensors
 			if (paket[1] == 1)
 			{
 				pos += 4;
-				int aa = 0;
+				int sensorIndex = 0;
 				// The length byte limits the walk, and 0xFF ends the list early.
 				int len = Math.Min(paket[0], paket.Length);
-				while (pos < len && paket[pos] != (byte)ConstsSensors.EnSensorDataType.End && aa < device.Sensors.Count)
+				while (pos < len && paket[pos] != (byte)ConstsSensors.EnSensorDataType.End && sensorIndex < device.Sensors.Count)
 				{
 					// Sensors are matched by order, so the Nth item in the packet goes to the Nth
 					// sensor loaded from file.
-					eventYes |= SensorSetData(device.Sensors[aa], paket, ref pos);
-					aa++;
+					eventYes |= SensorSetData(device.Sensors[sensorIndex], paket, ref pos);
+					sensorIndex++;
 				}
 			}
 			else if (paket[1] == 2)
 			{
 				StringBuilder build = new StringBuilder();
 				pos += 4;
-				int aa = 0;
+				int sensorIndex = 0;
 				int len = Math.Min(paket[0], paket.Length);
-				while (pos < len && paket[pos] != 0xFF && aa < device.Sensors.Count)
+				while (pos < len && paket[pos] != 0xFF && sensorIndex < device.Sensors.Count)
 				{
 					build.Clear();
 					// A name runs up to a byte equal to 1, followed by a flag byte and a unit
 					// byte.
 					while (pos < paket.Length && paket[pos] != 1)
 					{ build.Append((char)paket[pos++]); }
-					device.Sensors[aa].Name = build.ToString();
+					device.Sensors[sensorIndex].Name = build.ToString();
 					if (!Fits(paket, pos, 3))
 					{ break; }
 					// Skips the byte 1 that ends the name.
@@ -404,29 +404,29 @@ namespace HomeTech.Sensors
 					switch (unit)
 					{
 						case 0:
-							device.Sensors[aa].Units = "[-]";
+							device.Sensors[sensorIndex].Units = "[-]";
 							break;
 						case 1:
-							device.Sensors[aa].Units = "[°C]";
+							device.Sensors[sensorIndex].Units = "[°C]";
 							break;
 						case 2:
-							device.Sensors[aa].Units = "[%]";
+							device.Sensors[sensorIndex].Units = "[%]";
 							break;
 						case 3:
-							device.Sensors[aa].Units = "[Kg]";
+							device.Sensors[sensorIndex].Units = "[Kg]";
 							break;
 						case 4:
-							device.Sensors[aa].Units = "[V]";
+							device.Sensors[sensorIndex].Units = "[V]";
 							break;
 						case 5:
-							device.Sensors[aa].Units = "[ppm]";
+							device.Sensors[sensorIndex].Units = "[ppm]";
 							break;
 						default:
-							device.Sensors[aa].Units = "";
+							device.Sensors[sensorIndex].Units = "";
 							break;
 					}
 
-					aa++;
+					sensorIndex++;
 				}
 			}
 			else

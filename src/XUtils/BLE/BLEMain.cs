@@ -181,9 +181,9 @@ namespace XUtils.BLE
             {
                 if(serv.bleService != null)
                 {
-                    var servPly = (GattDeviceService)serv.bleService;
-                    if (servPly.Session.SessionStatus == GattSessionStatus.Active)
-                        servPly.Session.Dispose();
+                    var gattService = (GattDeviceService)serv.bleService;
+                    if (gattService.Session.SessionStatus == GattSessionStatus.Active)
+                        gattService.Session.Dispose();
                 }
             }
 
@@ -264,10 +264,10 @@ namespace XUtils.BLE
             byte[] data = null;
             if (charac.bleChar == null) return null;
 
-            var status1 = await ((GattCharacteristic)charac.bleChar).ReadValueAsync();
-            if (status1.Status == GattCommunicationStatus.Success)
+            var readResult = await ((GattCharacteristic)charac.bleChar).ReadValueAsync();
+            if (readResult.Status == GattCommunicationStatus.Success)
             {
-                var dataReader = DataReader.FromBuffer(status1.Value);
+                var dataReader = DataReader.FromBuffer(readResult.Value);
                 data = new byte[dataReader.UnconsumedBufferLength];
                 dataReader.ReadBytes(data);
             }
